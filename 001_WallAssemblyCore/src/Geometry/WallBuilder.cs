@@ -107,6 +107,21 @@ public sealed class WallResult
     public IReadOnlyList<Segment2> SideBFace { get; }
 }
 
+/// <summary>Where the path lies in the wall's layer stack.</summary>
+public enum WallAlignment
+{
+    Face,
+    Centerline,
+    StudFace,
+}
+
+/// <summary>Which view the wall is drafted in.</summary>
+public enum DraftView
+{
+    Plan,
+    Section,
+}
+
 public sealed class WallOptions
 {
     /// <summary>How the layer stack is aligned to the wall's path.</summary>

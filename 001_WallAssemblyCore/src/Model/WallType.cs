@@ -55,6 +55,13 @@ public sealed class WallType
     }
 }
 
+/// <summary>What a layer is: a face of the wall, or a cavity between faces.</summary>
+public enum LayerCategory
+{
+    Face,
+    Cavity,
+}
+
 /// <summary>
 /// One layer of a wall type.
 /// </summary>

@@ -48,7 +48,7 @@ public static class Inches
     }
 
     /// <summary>Formats to the nearest reduced fraction of <paramref name="denominator"/>: <c>1 9/16"</c>, else decimal.</summary>
-    public static string Format(double inches, int denominator = 16, bool mark = true)
+    public static string Format(this double inches, int denominator = 16, bool mark = true)
     {
         string suffix = mark ? "\"" : "";
         // Example: 1.5625 with denominator 16 scales to 25, which is 1 whole and 9/16.
