@@ -11,6 +11,7 @@ using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.UI;
 using WallAssembly.Core.Data;
+using WallAssembly.Core.Model;
 using WallAssembly.Plugin.UI;
 
 namespace WallAssembly.Plugin
@@ -19,7 +20,7 @@ namespace WallAssembly.Plugin
     /// Manages the wall types file: edit it, open it raw, switch between a shared and a personal
     /// file, add the shipped types, or reset.
     /// </summary>
-    public class WallAssemblyEditTypesCommand : Command
+    public class WallAssemblyEditTypesCommand : Rhino.Commands.Command
     {
         public override string EnglishName => "WallAssemblyEditTypes";
 

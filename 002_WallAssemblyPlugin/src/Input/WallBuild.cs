@@ -83,7 +83,7 @@ public sealed class WallBuild
                 foreach (var stud in region.Studs)
                 {
                     var placement = StudBlocks.Placement(stud, input.Mapper.Plane);
-                    foreach (var glyph in StudBlocks.SymbolGeometry(stud.Width, stud.Depth, stud.Symbol))
+                    foreach (Curve glyph in StudBlocks.SymbolGeometry(stud.Width, stud.Depth, stud.Symbol))
                     {
                         glyph.Transform(placement);
                         build.StudLines.Add((glyph, System.Drawing.Color.FromArgb(r, g, b)));
