@@ -18,7 +18,7 @@ namespace WallAssembly.Plugin
 
         /// Editable home for the types file and hatch patterns.
         public static string UserFolder =>
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WallAssembly");
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "WallAssembly");
 
         public static string PersonalTypesPath => Path.Combine(UserFolder, "wall-types.json");
         public static string PatternFilePath => Path.Combine(UserFolder, "WallAssembly.pat");
