@@ -33,7 +33,7 @@ namespace Rhino.Geometry
 
         public override BoundingBox GetBoundingBox(bool accurate) => new(Sample());
 
-        public double GetLength() => Chords(Sample()).Sum(c => c.From.DistanceTo(c.To));
+        private double GetLength() => Chords(Sample()).Sum(c => c.From.DistanceTo(c.To));
 
         public Point3d PointAtNormalizedLength(double length)
         {

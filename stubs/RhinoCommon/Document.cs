@@ -246,17 +246,15 @@ namespace Rhino.DocObjects
 
     public class InstanceDefinition
     {
-        internal InstanceDefinition(string name, int index, List<GeometryBase> geometry)
+        internal InstanceDefinition(string name, int index)
         {
             Name = name;
             Index = index;
-            Geometry = geometry;
         }
 
         public string Name { get; }
         public int Index { get; }
         public bool IsDeleted => false;
-        public List<GeometryBase> Geometry { get; }
     }
 
     public class InstanceDefinitionTable : IEnumerable<InstanceDefinition>
@@ -273,7 +271,7 @@ namespace Rhino.DocObjects
         public int Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry,
             IEnumerable<ObjectAttributes> attributes)
         {
-            _definitions.Add(new InstanceDefinition(name, _definitions.Count, geometry.ToList()));
+            _definitions.Add(new InstanceDefinition(name, _definitions.Count));
             return _definitions.Count - 1;
         }
 

@@ -94,8 +94,6 @@ public struct Transform
 
     private Transform(double[] m) => _m = m;
 
-    public static Transform Identity => new(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
-
     public static Transform Translation(double x, double y, double z) =>
         new(new double[] { 1, 0, 0, x, 0, 1, 0, y, 0, 0, 1, z, 0, 0, 0, 1 });
 
