@@ -1,5 +1,7 @@
 using Rhino.Geometry;
 using WallAssembly.Core.Data;
+using WallAssembly.Core.Geometry;
+using WallAssembly.Core.Model;
 using WallAssembly.Core.Patterns;
 using WallAssembly.Plugin;
 using WallAssembly.Plugin.Output;
@@ -41,6 +43,10 @@ public class WallAssemblyCommandTests
         Assert.Equal(4, host.Role("hatch").Count);
         Assert.NotEmpty(host.Role("batt"));
         Assert.Equal("WA_2x4", host.Doc.InstanceDefinitions.Single().Name);
+        // A diagonal stud of the same size gets its own block, not the X one.
+        var diagonal = new StudSymbol(new Vec2(0, 0), new Vec2(1, 0), 1.5, 3.5, StudSpec.SymbolDiagonal);
+        int diagonalBlock = new StudBlocks(host.Doc).Definition(new StudSpec { Size = "2x4" }, diagonal);
+        Assert.NotEqual(host.Doc.InstanceDefinitions.Find("WA_2x4")!.Index, diagonalBlock);
         Assert.Equal(16, host.Role("stud").Count);
         Assert.Equal(new Point3d(0, 4.75, 0), Start(host, "face-B"));
 

@@ -16,10 +16,13 @@ public static class Inches
         if (!m.Success) return false;
 
         bool any = false;
-        double value = 0;
+        double value = 0, sign = 1;
         if (m.Groups["feet"].Success)
         {
-            value += 12 * double.Parse(m.Groups["feet"].Value, CultureInfo.InvariantCulture);
+            // The feet's minus sign covers the whole dimension: -1'-6" is -18, -0'-6" is -6.
+            var feet = m.Groups["feet"].Value;
+            if (feet.StartsWith('-')) sign = -1;
+            value += 12 * double.Parse(feet.TrimStart('-'), CultureInfo.InvariantCulture);
             any = true;
         }
         if (m.Groups["whole"].Success)
@@ -43,7 +46,7 @@ public static class Inches
         // The pattern lets every group be absent, so an input of only a unit such as "in" matches;
         // this rejects it.
         if (!any) return false;
-        inches = value;
+        inches = sign * value;
         return true;
     }
 

@@ -105,6 +105,8 @@ public sealed class WallBuild
         }
         catch (WallGeometryException ex)
         {
+            // Lines of the regions that passed before the failure are dropped too.
+            build.StudLines.Clear();
             // Input numbers of zero or below leave the message unprefixed, e.g. 3 gives "Curve 3:
             // ...".
             build.Error = input.Number > 0 ? $"Curve {input.Number}: {ex.Message}" : ex.Message;

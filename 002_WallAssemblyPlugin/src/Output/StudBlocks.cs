@@ -11,7 +11,7 @@ namespace WallAssembly.Plugin.Output;
 ///
 /// A block rather than bare curves: a long stud run becomes many curves along a wall,
 /// and as a block it is a single definition with many cheap references. Definitions are
-/// keyed by size, with tracks kept apart from studs.
+/// keyed by size and symbol, so no symbol is drawn with another's shape.
 /// </summary>
 public sealed class StudBlocks
 {
@@ -27,9 +27,9 @@ public sealed class StudBlocks
         // "WA_2x4__nom_"; without a size the name is built from width and depth, e.g. "89x38".
         var size = new string((string.IsNullOrWhiteSpace(spec.Size) ? $"{spec.Width}x{spec.Depth}" : spec.Size)
             .Select(c => char.IsLetterOrDigit(c) || c is '.' or '-' ? c : '_').ToArray());
-        // Only the "u" symbol gets its own name, so a track and a stud of the same size never
-        // share a definition.
-        return $"WA_{size}{(symbol == "u" ? "_track" : "")}";
+        // Every symbol but the X gets its own suffix ("u" gives "_track"), so a track, a C stud
+        // and a diagonal stud never share a definition with an X stud of the same size.
+        return $"WA_{size}{(symbol is null or "x" ? "" : symbol == "u" ? "_track" : "_" + symbol)}";
     }
 
     /// <summary>

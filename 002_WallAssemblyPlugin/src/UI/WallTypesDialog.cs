@@ -551,7 +551,7 @@ public sealed class WallTypesDialog : Dialog<bool>
         g.FillRectangle(Colors.White, 0, 0, size.Width, size.Height);
         if (type == null || type.Layers.Count == 0) return;
 
-        var font = SystemFonts.Default();
+        using var font = SystemFonts.Default();
         const float padding = 6, labelWidth = 60;
         var top = padding;
         var height = size.Height - padding - 20;
