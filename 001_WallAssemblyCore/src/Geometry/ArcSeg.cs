@@ -8,7 +8,7 @@ namespace WallAssembly.Core.Geometry;
 /// </summary>
 public sealed class ArcSeg : Segment2
 {
-    private readonly Vec2 StartTangentValue;
+    private readonly Vec2 _startTangent;
 
     /// <summary>Creates the arc from its start point, its start tangent and its end point.</summary>
     public ArcSeg(Vec2 start, Vec2 startTangent, Vec2 end)
@@ -27,7 +27,7 @@ public sealed class ArcSeg : Segment2
             throw new WallGeometryException("Degenerate arc (its end points and tangent are in a straight line).");
         }
 
-        StartTangentValue = tangent;
+        _startTangent = tangent;
         // The angle between tangent and chord is half the arc's sweep: a tangent-to-chord angle of
         // 45° gives a quarter circle.
         Sweep = sweep * 2;
@@ -47,9 +47,9 @@ public sealed class ArcSeg : Segment2
 
     public bool IsCounterClockwise => Sweep > 0;
 
-    public override Vec2 StartTangent => StartTangentValue;
+    public override Vec2 StartTangent => _startTangent;
 
-    public override Vec2 EndTangent => StartTangentValue.Rotate(Sweep);
+    public override Vec2 EndTangent => _startTangent.Rotate(Sweep);
 
     public override double Length => Radius * Math.Abs(Sweep);
 

@@ -92,7 +92,7 @@ public static class BattLayout
     }
 
     /// <summary>One filling curve's polyline; or null where none fits.</summary>
-    private static List<Vec2>? Wave(WallRun run, double from, double to, double wave, double half, double loop)
+    private static List<Vec2>? Wave(WallRun run, double from, double to, double wavelength, double half, double loop)
     {
         if (to - from <= 1e-9)
         {
@@ -102,15 +102,15 @@ public static class BattLayout
         const double step = Math.PI / 18; // 10°
         // The sweep runs one extra turn past the cell's length so the curve can still reach the
         // cell's far end.
-        double reach = (2 * Math.PI * (to - from) / wave) + (2 * Math.PI);
+        double reach = (2 * Math.PI * (to - from) / wavelength) + (2 * Math.PI);
 
-        var longest = (List<Vec2>?)null;
-        var current = (List<Vec2>?)null;
+        List<Vec2>? longest = null;
+        List<Vec2>? current = null;
         for (double angle = 0; angle <= reach; angle += step)
         {
             // A trochoid: with loop above 1 the position runs backward for part of each turn,
             // drawing the loops.
-            double position = from + (wave / (2 * Math.PI) * (angle - loop * Math.Sin(angle)));
+            double position = from + (wavelength / (2 * Math.PI) * (angle - loop * Math.Sin(angle)));
             if (position < from || position > to)
             {
                 if (current != null && (longest == null || current.Count > longest.Count))
@@ -121,7 +121,7 @@ public static class BattLayout
                 current = null;
                 // Once past the cell by a whole wavelength, no later angle can come back inside
                 // it.
-                if (position > to + wave)
+                if (position > to + wavelength)
                 {
                     break;
                 }

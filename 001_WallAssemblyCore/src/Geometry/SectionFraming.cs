@@ -35,11 +35,11 @@ public static class SectionFraming
         var centerline = path.Offset(centerOffset).ToList();
         double length = centerline.Sum(s => s.Length);
         bool cChannel = symbol == StudSpec.SymbolC;
-        int first = 1;                         // plates at the low end
-        int plates = cChannel ? 1 : 2;         // plates at the high end
+        int bottomPlates = 1;                  // plates at the low end
+        int topPlates = cChannel ? 1 : 2;      // plates at the high end
 
         // Example: three 1.5 plates need 4.5, so a span shorter than that yields no members.
-        if ((first + plates) * plate > length + 1e-9)  // members would overlap: decline to guess
+        if ((bottomPlates + topPlates) * plate > length + 1e-9)  // members would overlap: decline to guess
             return result;
 
         // Low end means lower Y, so members are placed upward regardless of path direction.
@@ -62,8 +62,8 @@ public static class SectionFraming
         }
 
         // The C-channel outline runs the full span, while plates trim the outline at both ends.
-        double outlineStart = cChannel ? 0 : plate * first;
-        double outlineEnd = cChannel ? length : length - plate * plates;
+        double outlineStart = cChannel ? 0 : plate * bottomPlates;
+        double outlineEnd = cChannel ? length : length - plate * topPlates;
         result.Beyond = Outline(centerline, Along(outlineStart), Along(outlineEnd), depth / 2);
         return result;
 

@@ -52,7 +52,7 @@ internal sealed class WallRun
         }
 
         // The pieces, as segment-index ranges (half-open, over one traversal of the ring).
-        var pieces = new List<(int From, int To, bool Sw, bool Se)>();
+        var pieces = new List<(int From, int To, bool TrimStart, bool TrimEnd)>();
         if (path.Closed)
         {
             for (int i = 0; i < breaks.Count; i++)
@@ -78,13 +78,13 @@ internal sealed class WallRun
         }
 
         var runs = new List<WallRun>();
-        foreach (var (from, to, sw, se) in pieces)
+        foreach (var (from, to, trimStart, trimEnd) in pieces)
         {
             var segments = Enumerable.Range(from, to - from)
                 .Select(i => centerline[i % n])
                 .ToList();
-            double start = sw ? TrimAt(from % n) : 0;
-            double endTrim = se ? TrimAt(to % n) : 0;
+            double start = trimStart ? TrimAt(from % n) : 0;
+            double endTrim = trimEnd ? TrimAt(to % n) : 0;
             runs.Add(new WallRun(segments, start, endTrim, isLoop: false));
         }
 

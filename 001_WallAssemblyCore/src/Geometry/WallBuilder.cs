@@ -196,18 +196,17 @@ public static class WallBuilder
             // then make up the single piece.
             if (pieceGroups == null)
             {
-                // A closed wall that is smooth all round is a single piece.
-                var (centre, fitBase) = FitFrame(near, far, 0);
-                pieces.Add(new HatchPiece(outer, inner, directionAngle: null, centre, fitBase));
+                var (startAngle, fitBase) = FitFrame(near, far, 0);
+                pieces.Add(new HatchPiece(outer, inner, directionAngle: null, startAngle, fitBase));
             }
             else
             {
                 foreach (var (first, last) in pieceGroups)
                 {
-                    var (centre, fitBase) = FitFrame(near, far, first);
+                    var (startAngle, fitBase) = FitFrame(near, far, first);
                     // Piece bands have no inner loop; each is one closed outline of its own.
                     pieces.Add(new HatchPiece(Band(near, far, first, last), inner: null,
-                        LegAngle(path, first, last), centre, fitBase));
+                        LegAngle(path, first, last), startAngle, fitBase));
                 }
             }
 
@@ -223,7 +222,7 @@ public static class WallBuilder
                 // The member's depth is capped at the layer thickness so members never stick out
                 // of their layer.
                 double memberDepth = Math.Min(spec.Depth * options.Scale, Math.Abs(band.SideBOffset - band.SideAOffset));
-                if (options.View == DraftView.Section && spec.Symbol != "diagonal")
+                if (options.View == DraftView.Section && spec.Symbol != StudSpec.SymbolDiagonal)
                 {
                     // In a section view the members come from the section framing.
                     var framed = SectionFraming.Layout(path, center,
@@ -232,7 +231,7 @@ public static class WallBuilder
                     beyond = framed.Beyond;
                     // Clearing the flag makes the batt below lay without gaps for studs, while the
                     // section members stay in the result.
-                    studs = false; // the batt then leaves no gaps for the members
+                    studs = false;
                 }
                 else
                 {

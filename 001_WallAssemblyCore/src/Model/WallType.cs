@@ -124,7 +124,7 @@ public sealed class StudSpec
     /// <summary>
     /// SymbolTrack is left out here; SectionFraming substitutes it only for C-channel ends.
     /// </summary>
-    public static readonly string[] Symbols = { "x", "diagonal", "c" };
+    public static readonly string[] Symbols = { SymbolX, SymbolDiagonal, SymbolC };
 
     /// <summary>Along-member dimension.</summary>
     public double Depth { get; set; }
