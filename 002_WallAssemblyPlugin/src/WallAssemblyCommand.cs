@@ -130,7 +130,6 @@ namespace WallAssembly.Plugin
                 ConstructionPlane = doc.Views.ActiveView?.ActiveViewport.ConstructionPlane() ?? Plane.WorldXY
             };
 
-            List<WallInput> inputs;
             var getLines = new GetObject();
             getLines.SetCommandPrompt("Select lines, polylines, arcs or curves for walls");
             getLines.GeometryFilter = Rhino.DocObjects.ObjectType.Curve;
@@ -156,15 +155,15 @@ namespace WallAssembly.Plugin
             if (lineResult != GetResult.Object)
                 return Result.Cancel;
 
-            inputs = ReadInputs(doc, getLines.Objects());
+            List<WallInput> inputs = ReadInputs(doc, getLines.Objects());
             if (inputs.Count == 0)
                 return Result.Failure;
 
             // Factor from inches to model units; the wall types are measured in inches.
-            double scaleToInches = RhinoMath.UnitScale(UnitSystem.Inches, doc.ModelUnitSystem);
+            double unitScale = RhinoMath.UnitScale(UnitSystem.Inches, doc.ModelUnitSystem);
             var options = new WallOptions
             {
-                Scale = scaleToInches,
+                Scale = unitScale,
                 AngleTolerance = Math.Max(doc.ModelAngleToleranceRadians, 0.035)
             };
             state.ApplyTo(options);
@@ -202,7 +201,7 @@ namespace WallAssembly.Plugin
             settings.SetBool(StudsSetting, state.Studs);
             settings.SetString(ViewSetting, state.View.ToString());
 
-            var output = new WallWriter(doc, library, new HatchPatternResolver(doc, WallAssemblyPlugin.PatternFilePath), scaleToInches);
+            var output = new WallWriter(doc, library, new HatchPatternResolver(doc, WallAssemblyPlugin.PatternFilePath), unitScale);
             int built = 0;
             foreach (WallBuild build in getSide.ForPoint(sidePoint))
             {

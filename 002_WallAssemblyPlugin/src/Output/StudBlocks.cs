@@ -29,7 +29,7 @@ public sealed class StudBlocks
             .Select(c => char.IsLetterOrDigit(c) || c is '.' or '-' ? c : '_').ToArray());
         // Every symbol but the X gets its own suffix ("u" gives "_track"), so a track, a C stud
         // and a diagonal stud never share a definition with an X stud of the same size.
-        return $"WA_{size}{(symbol is null or "x" ? "" : symbol == "u" ? "_track" : "_" + symbol)}";
+        return $"WA_{size}{(symbol is null or StudSpec.SymbolX ? "" : symbol == StudSpec.SymbolTrack ? "_track" : "_" + symbol)}";
     }
 
     /// <summary>
@@ -69,9 +69,9 @@ public sealed class StudBlocks
         var hw = width / 2;
         var hd = depth / 2;
 
-        if (symbol == "u")
+        if (symbol == StudSpec.SymbolTrack)
         {
-            var open = new List<GeometryBase>
+            return new List<GeometryBase>
             {
                 new PolylineCurve(new[]
                 {
@@ -79,13 +79,12 @@ public sealed class StudBlocks
                     new Point3d(-hw, -hd, 0), new Point3d(hw, -hd, 0)
                 })                                                    // three sides of the rectangle, open on +x
             };
-            return open;
         }
-        if (symbol == "c")
+        if (symbol == StudSpec.SymbolC)
         {
             // The +x side is left open between two short returns.
             var taper = width * 0.2;
-            var shoe = new List<GeometryBase>
+            return new List<GeometryBase>
             {
                 new PolylineCurve(new[]
                 {
@@ -94,7 +93,6 @@ public sealed class StudBlocks
                     new Point3d(hw, -hd, 0), new Point3d(hw, -hd + taper, 0)
                 })
             };
-            return shoe;
         }
 
         var a = new Point3d(-hw, -hd, 0);
@@ -107,7 +105,7 @@ public sealed class StudBlocks
             new LineCurve(a, c)                                    // the X: one diagonal…
         };
         // "diagonal" keeps just the a–c line; every other symbol draws the full X.
-        if (symbol != "diagonal") outline.Add(new LineCurve(b, d)); // …and its mate
+        if (symbol != StudSpec.SymbolDiagonal) outline.Add(new LineCurve(b, d)); // …and its mate
         return outline;
     }
 

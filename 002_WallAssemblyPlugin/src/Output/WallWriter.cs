@@ -115,13 +115,13 @@ public sealed class WallWriter
 
                         foreach (var (cutOuter, cutInner) in CutAroundStuds(outer, inner, region.Studs))
                         {
-                            var hatches = Hatch.Create(Plane.WorldXY, cutOuter, cutInner, pattern, angle, scale);
-                            if (hatches is not null && hatches.Transform(local2World))
+                            var hatch = Hatch.Create(Plane.WorldXY, cutOuter, cutInner, pattern, angle, scale);
+                            if (hatch is not null && hatch.Transform(local2World))
                             {
                                 // The base point is set after the transform because it is given as
                                 // a world point.
-                                if (fit) hatches.BasePoint = mapper.ToWorld(part.FitBase);
-                                ids.Add(Add(hatches, layerIndex, wallId, type, layer, "hatch"));
+                                if (fit) hatch.BasePoint = mapper.ToWorld(part.FitBase);
+                                ids.Add(Add(hatch, layerIndex, wallId, type, layer, "hatch"));
                             }
                             else
                             {
@@ -157,7 +157,7 @@ public sealed class WallWriter
     private List<(Curve Outer, List<Curve> Inner)> CutAroundStuds(Curve outer, List<Curve> inner, IReadOnlyList<StudSymbol> studs)
     {
         // With no studs, or none touching the band, the input pair is returned as the only piece.
-        var result = new List<(Curve, List<Curve>)> { (outer, inner) };
+        var result = new List<(Curve Outer, List<Curve> Inner)> { (outer, inner) };
         if (studs.Count == 0) return result;
 
         var band = outer.GetBoundingBox(true);
@@ -196,7 +196,7 @@ public sealed class WallWriter
             return result;
         }
 
-        var split = new List<(Curve, List<Curve>)>();
+        var split = new List<(Curve Outer, List<Curve> Inner)>();
         var holesOut = new List<Curve>();
         foreach (var piece in pieces)
         {
@@ -211,10 +211,10 @@ public sealed class WallWriter
         foreach (var hole in holesOut)
         {
             var region = split.FirstOrDefault(r =>
-                Curve.PlanarClosedCurveRelationship(hole, r.Item1, Plane.WorldXY, _tolerance) == RegionContainment.MeInsideOther);
+                Curve.PlanarClosedCurveRelationship(hole, r.Outer, Plane.WorldXY, _tolerance) == RegionContainment.MeInsideOther);
             // A hole with no containing region is dropped, because the default tuple has a null
             // list.
-            region.Item2?.Add(hole);
+            region.Inner?.Add(hole);
         }
         return split;
     }

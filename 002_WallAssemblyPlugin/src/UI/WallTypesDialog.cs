@@ -198,7 +198,7 @@ public sealed class WallTypesDialog : Dialog<bool>
         {
             // Thickness is parsed as inches with fractions, e.g. "5-1/2" gives 5.5, and is shown
             // back with Format(16), so 0.625 reads as 5/8.
-            if (!WallAssembly.Core.Units.Inches.TryParse(v, out var inches)) return false;
+            if (!Inches.TryParse(v, out var inches)) return false;
             l.Thickness = inches; return true;
         }, 80));
         _layers.Columns.Add(new GridColumn
@@ -280,10 +280,10 @@ public sealed class WallTypesDialog : Dialog<bool>
         _studSize.TextChanged += (s, e) => EditStuds(st => st.Size = _studSize.Text.Trim());
         // Text that does not parse, such as a half-typed fraction, leaves the old width in place
         // while the dialog is still marked changed.
-        _studWidth.TextChanged += (s, e) => EditStuds(st => { if (WallAssembly.Core.Units.Inches.TryParse(_studWidth.Text, out var v)) st.Width = v; });
-        _studDepth.TextChanged += (s, e) => EditStuds(st => { if (WallAssembly.Core.Units.Inches.TryParse(_studDepth.Text, out var v)) st.Depth = v; });
-        _studSpacing.TextChanged += (s, e) => EditStuds(st => { if (WallAssembly.Core.Units.Inches.TryParse(_studSpacing.Text, out var v)) st.Spacing = v; });
-        _studSymbol.SelectedValueChanged += (s, e) => EditStuds(st => st.Symbol = _studSymbol.SelectedValue as string ?? "x");
+        _studWidth.TextChanged += (s, e) => EditStuds(st => { if (Inches.TryParse(_studWidth.Text, out var v)) st.Width = v; });
+        _studDepth.TextChanged += (s, e) => EditStuds(st => { if (Inches.TryParse(_studDepth.Text, out var v)) st.Depth = v; });
+        _studSpacing.TextChanged += (s, e) => EditStuds(st => { if (Inches.TryParse(_studSpacing.Text, out var v)) st.Spacing = v; });
+        _studSymbol.SelectedValueChanged += (s, e) => EditStuds(st => st.Symbol = _studSymbol.SelectedValue as string ?? StudSpec.SymbolX);
 
         // Clearing the box drops the batt settings. Checking it again after that starts from new
         // defaults, and reloadDetails turns the batt fields on or off to match.
@@ -426,27 +426,27 @@ public sealed class WallTypesDialog : Dialog<bool>
             _color.Value = Eto.Drawing.Color.FromArgb(r, g, b);
             _holdsStuds.Checked = layer.Studs != null;
             var st = layer.Studs;
-            var stud = layer.Batt;
+            var batt = layer.Batt;
             foreach (var control in new Control[] { _studSize, _studWidth, _studDepth, _studSpacing, _studSymbol, _primary })
                 control.Enabled = st != null;
             // Main stud row can only be set on cavity layers that hold studs; this runs after the
             // loop on purpose and overrides the Enabled it set.
             _primary.Enabled = st != null && layer.Category == LayerCategory.Cavity;
             _studSize.Text = st?.Size ?? "";
-            _studWidth.Text = st == null ? "" : WallAssembly.Core.Units.Inches.Format(st.Width, 16);
-            _studDepth.Text = st == null ? "" : WallAssembly.Core.Units.Inches.Format(st.Depth, 16);
-            _studSpacing.Text = st == null ? "" : WallAssembly.Core.Units.Inches.Format(st.Spacing, 16);
-            _studSymbol.SelectedValue = st?.Symbol ?? "x";
+            _studWidth.Text = st == null ? "" : Inches.Format(st.Width, 16);
+            _studDepth.Text = st == null ? "" : Inches.Format(st.Depth, 16);
+            _studSpacing.Text = st == null ? "" : Inches.Format(st.Spacing, 16);
+            _studSymbol.SelectedValue = st?.Symbol ?? StudSpec.SymbolX;
             _primary.Checked = layer.Primary;
-            _batt.Checked = stud != null;
+            _batt.Checked = batt != null;
             // Batt stays enabled on any layer that already has one, so it can still be removed
             // after the category changes.
-            _batt.Enabled = layer.Category == LayerCategory.Cavity || layer.Category == LayerCategory.Face || stud != null;
+            _batt.Enabled = layer.Category == LayerCategory.Cavity || layer.Category == LayerCategory.Face || batt != null;
             foreach (var control in new Control[] { _battPeriod, _battAmplitude, _battLoop })
-                control.Enabled = stud != null;
-            _battPeriod.Text = stud == null ? "" : Num(stud.Period);
-            _battAmplitude.Text = stud == null ? "" : Num(stud.Amplitude);
-            _battLoop.Text = stud == null ? "" : Num(stud.Loop);
+                control.Enabled = batt != null;
+            _battPeriod.Text = batt == null ? "" : Num(batt.Period);
+            _battAmplitude.Text = batt == null ? "" : Num(batt.Amplitude);
+            _battLoop.Text = batt == null ? "" : Num(batt.Loop);
         }
         _loading = false;
         _preview.Invalidate();
@@ -566,7 +566,7 @@ public sealed class WallTypesDialog : Dialog<bool>
             // Widths scale to the total, e.g. 0.5 in. of a 5 in. wall across 500 px is 50 px;
             // negative thicknesses draw as zero.
             var w = (float)(Math.Max(0, layer.Thickness) / total * width);
-            WallAssembly.Core.Data.WallTypeLoader.TryParseColor(layer.Color, out var r, out var gg, out var b);
+            WallTypeLoader.TryParseColor(layer.Color, out var r, out var gg, out var b);
             // Alpha 140 lets the outlines and stud diagonals stay visible over the fill.
             g.FillRectangle(Eto.Drawing.Color.FromArgb(r, gg, b, 140), x, top, w, height);
             if (layer.Studs != null) g.DrawLine(Colors.Black, x, top, x + w, top + height);
