@@ -136,14 +136,13 @@ namespace WallAssembly.Plugin
             getLines.SubObjectSelect = false;
             getLines.GroupSelect = false;
 
-            OptionIndexes lineOptions;
             GetResult lineResult;
             // Each option click comes back as GetResult.Option, so the options are rebuilt from
             // state and the prompt is asked again until the user picks curves or cancels.
             while (true)
             {
                 getLines.ClearCommandOptions();
-                lineOptions = AddOptions(getLines, state, sidePick: false);
+                var lineOptions = AddOptions(getLines, state, sidePick: false);
                 PrintType(state);
 
                 // At least one curve is required, and zero as the maximum allows any number of
@@ -169,14 +168,13 @@ namespace WallAssembly.Plugin
             state.ApplyTo(options);
 
             var getSide = new GetWallSide(inputs, options, state.Type, doc.ModelAbsoluteTolerance);
-            OptionIndexes sideOptions;
             GetResult side;
             while (true)
             {
                 getSide.SetCommandPrompt(
                     $"{state.ResolvedView} — side to build the wall toward (red = {state.Type.SideA}, black = {state.Type.SideB})");
                 getSide.ClearCommandOptions();
-                sideOptions = AddOptions(getSide, state, sidePick: true);
+                var sideOptions = AddOptions(getSide, state, sidePick: true);
 
                 side = getSide.Get();
                 if (side != GetResult.Option) break;

@@ -26,14 +26,14 @@ public static class BattLayout
         double half = amplitude * thickness / 2;
 
         // The curves keep a small clearance, a fraction of the thickness, off each stud.
-        double tolerance = thickness * 0.04;
+        double margin = thickness * 0.04;
 
         // The curves are drawn into the space left between the studs.
         foreach (var run in WallRun.Split(path, centerOffset, thickness, angleTolerance))
         {
             var studs = studWidth > 0 ? run.MemberStations(studWidth, studSpacing) : new List<double>();
             // Each cell stops half a stud width plus the clearance from a stud's center.
-            double clearance = (studWidth / 2) + tolerance;
+            double clearance = (studWidth / 2) + margin;
             foreach (var (from, to) in Cells(run, studs, clearance))
             {
                 var wave = Wave(run, from, to, wavelength, half, loop);
